@@ -173,7 +173,7 @@ namespace CopyCat.Tests
             MenuItems(editor)[0].PerformClick();
 
             GH_Document doc = Instances.ActiveCanvas.Document;
-            Assert.Equal(expected.Split(' '), Names(doc));
+            Assert.Equal(new[] { expected }, Names(doc));
             // Every selected object lands in exactly one param.
             Assert.Equal(selection.Split(' ').Length, doc.Objects.Sum(o => ((System.Collections.ICollection)o.GetType().GetProperty("PersistentData").GetValue(o)).Count));
         }
@@ -181,21 +181,21 @@ namespace CopyCat.Tests
         [Fact]
         public void PasteRefFromMenuHoldsIdsWithGeometryLoadedFromRhino()
         {
-            RhinoDoc model = Model(new Rhino.Geometry.Point(new Point3d(7, 8, 9)), Face(), Box());
+            RhinoDoc model = Model(new Rhino.Geometry.Point(new Point3d(7, 8, 9)), Face(), Quad());
             GH_DocumentEditor editor = Editor();
 
             MenuItems(editor)[1].PerformClick();
 
             GH_Document doc = Instances.ActiveCanvas.Document;
-            Assert.Equal(new[] { "Point (Ref)", "Brep (Ref)" }, Names(doc));
+            Assert.Equal(new[] { "Point (Ref)", "Geometry (Ref)" }, Names(doc));
             Guid[] ids = model.Objects.GetSelectedObjects(false, false).Select(o => o.Id).ToArray();
             GH_Point point = Params<GH_Point>(doc)[0].PersistentData.Single();
             Assert.Equal(ids[0], point.ReferenceID);
             Assert.Equal(new Point3d(7, 8, 9), point.Value);
-            GH_Brep[] breps = Params<GH_Brep>(doc)[0].PersistentData.ToArray();
-            // The box comes first: the face joins the Brep param after it.
-            Assert.Equal(new[] { ids[2], ids[1] }, breps.Select(b => b.ReferenceID));
-            Assert.Equal(new[] { 6, 1 }, breps.Select(b => b.Value.Faces.Count));
+            IGH_GeometricGoo[] mixed = Params<IGH_GeometricGoo>(doc)[0].PersistentData.ToArray();
+            Assert.Equal(ids.Skip(1), mixed.Select(g => g.ReferenceID));
+            Assert.NotNull(((GH_Surface)mixed[0]).Value);
+            Assert.Equal(4, ((GH_Mesh)mixed[1]).Value.Vertices.Count);
             Assert.Contains("CopyCat: Reference: created 2 param object(s).", _output.ToString());
         }
 
