@@ -64,12 +64,10 @@ namespace Rhino.DocObjects.Tables
             return obj.Id;
         }
 
-        public bool Select(Guid id)
+        public void Select(Guid id)
         {
             RhinoObject obj = FindId(id);
-            if (obj == null) return false;
-            obj.Selected = true;
-            return true;
+            if (obj != null) obj.Selected = true;
         }
 
         public RhinoObject FindId(Guid id)
