@@ -79,6 +79,7 @@ namespace CopyCat
         private static Form _attachedEditor;
         private static GH_Canvas _attachedCanvas;
         private static MenuStrip _menuStrip;
+        private static bool _commandDown;
 
         internal static void Initialize()
         {
@@ -97,8 +98,12 @@ namespace CopyCat
             if (editor != _attachedEditor)
             {
                 if (_attachedEditor != null) _attachedEditor.KeyDown -= OnEditorKeyDown;
+                if (_attachedEditor != null) _attachedEditor.KeyUp -= OnKeyUp;
+                if (_attachedEditor != null) _attachedEditor.Deactivate -= OnEditorDeactivate;
                 _attachedEditor = editor;
                 if (_attachedEditor != null) _attachedEditor.KeyDown += OnEditorKeyDown;
+                if (_attachedEditor != null) _attachedEditor.KeyUp += OnKeyUp;
+                if (_attachedEditor != null) _attachedEditor.Deactivate += OnEditorDeactivate;
                 _menuStrip = null;
             }
 
@@ -108,8 +113,10 @@ namespace CopyCat
             if (canvas != _attachedCanvas)
             {
                 if (_attachedCanvas != null) _attachedCanvas.KeyDown -= OnCanvasKeyDown;
+                if (_attachedCanvas != null) _attachedCanvas.KeyUp -= OnKeyUp;
                 _attachedCanvas = canvas;
                 if (_attachedCanvas != null) _attachedCanvas.KeyDown += OnCanvasKeyDown;
+                if (_attachedCanvas != null) _attachedCanvas.KeyUp += OnKeyUp;
             }
 
             if (_attachedEditor == null) return;
@@ -168,15 +175,30 @@ namespace CopyCat
             HandleShortcut(e);
         }
 
+        private static void OnKeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.LWin || e.KeyCode == Keys.RWin)
+                _commandDown = false;
+        }
+
+        private static void OnEditorDeactivate(object sender, EventArgs e)
+        {
+            // A Command key let go in another window sends no KeyUp here.
+            _commandDown = false;
+        }
+
         private static void HandleShortcut(KeyEventArgs e)
         {
+            // On macOS the Command key arrives as a key of its own, LWin or RWin, never among
+            // Modifiers, so whether it is held is kept from its KeyDown and KeyUp.
+            if (e.KeyCode == Keys.LWin || e.KeyCode == Keys.RWin)
+                _commandDown = true;
             if (e.KeyCode != Keys.V)
                 return;
 
             bool isMac = HostUtils.RunningOnOSX;
-            // On macOS the Command key arrives as LWin or RWin, so either one, or Control, counts
-            // as the primary modifier.
-            bool macCommandDown = (e.Modifiers & Keys.LWin) == Keys.LWin || (e.Modifiers & Keys.RWin) == Keys.RWin;
+            // Command or Control counts as the primary modifier on macOS.
+            bool macCommandDown = _commandDown;
 
             bool primaryModifierDown = isMac ? (macCommandDown || e.Control) : e.Control;
             if (!primaryModifierDown)

@@ -219,6 +219,33 @@ namespace CopyCat.Tests
             Assert.Equal(new[] { "Point", "Point (Ref)", "Point" }, Names(doc));
         }
 
+        [Fact]
+        public void CommandKeyOnMacCountsOnlyWhileHeld()
+        {
+            // Rhino3dm settles the platform once, in this field; here it is made macOS.
+            FieldInfo onOSX = typeof(Rhino.Runtime.HostUtils).GetField("_runningOnOSX", BindingFlags.NonPublic | BindingFlags.Static);
+            onOSX.SetValue(null, (bool?)true);
+            try
+            {
+                Model(new Rhino.Geometry.Point(Point3d.Origin));
+                GH_DocumentEditor editor = Editor();
+                GH_Canvas canvas = Instances.ActiveCanvas;
+
+                KeyDown(canvas, Keys.LWin);
+                Assert.True(KeyDown(canvas, Keys.Shift | Keys.V).Handled);
+                typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(canvas, new object[] { new KeyEventArgs(Keys.LWin) });
+                Assert.False(KeyDown(canvas, Keys.Shift | Keys.V).Handled);
+                KeyDown(canvas, Keys.RWin);
+                typeof(Form).GetMethod("OnDeactivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, new object[] { EventArgs.Empty });
+                Assert.False(KeyDown(canvas, Keys.Alt | Keys.V).Handled);
+                Assert.Equal(new[] { "Point (Ref)" }, Names(canvas.Document));
+            }
+            finally
+            {
+                onOSX.SetValue(null, null);
+            }
+        }
+
         // ------------------------------------------------------------------
         // The component
         // ------------------------------------------------------------------
