@@ -198,9 +198,7 @@ namespace CopyCat
 
             bool isMac = HostUtils.RunningOnOSX;
             // Command or Control counts as the primary modifier on macOS.
-            bool macCommandDown = _commandDown;
-
-            bool primaryModifierDown = isMac ? (macCommandDown || e.Control) : e.Control;
+            bool primaryModifierDown = isMac ? (_commandDown || e.Control) : e.Control;
             if (!primaryModifierDown)
                 return;
 
