@@ -122,10 +122,10 @@ namespace CopyCat.Helpers
             bool hasSubD = subDs.Count > 0;
             // Counts how many of the four surface-like families are present, 0 to 4; for example a
             // surface and a mesh give 2.
-            int meshSubDLikeFamilies = (hasSurface ? 1 : 0) + (hasBrep ? 1 : 0) + (hasMesh ? 1 : 0) + (hasSubD ? 1 : 0);
+            int surfaceLikeFamilies = (hasSurface ? 1 : 0) + (hasBrep ? 1 : 0) + (hasMesh ? 1 : 0) + (hasSubD ? 1 : 0);
 
             // If selection mixes mesh/subD with surface/brep, use generic Geometry param.
-            bool useGenericGeometryParam = meshSubDLikeFamilies >= 2 && (hasMesh || hasSubD);
+            bool useGenericGeometryParam = surfaceLikeFamilies >= 2 && (hasMesh || hasSubD);
             if (useGenericGeometryParam)
             {
                 foreach (var s in surfaces) { additionalGeometryRefs.Add((s.id, GeometryReferenceKind.Surface)); additionalGeo.Add(new GH_Surface(s.value)); }
